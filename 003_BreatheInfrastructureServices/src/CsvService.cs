@@ -83,16 +83,16 @@ public class CsvService(AirxFile airXFile, Device device, IAlarmService alarmSer
                             return new ImportStatus(Core.Enums.Status.Success, fileTitle);
                         }
                         
-                        return new ImportStatus(Core.Enums.Status.Failure, fileTitle);
+                        return new ImportStatus(Core.Enums.Status.Error, fileTitle);
                     }
                     
-                    return new ImportStatus(Core.Enums.Status.AlreadyExists, fileTitle);
+                    return new ImportStatus(Core.Enums.Status.Duplicate, fileTitle);
                 }
                 
-                return new ImportStatus(Core.Enums.Status.Failure, fileTitle);
+                return new ImportStatus(Core.Enums.Status.Error, fileTitle);
             }
             
-            return new ImportStatus(Core.Enums.Status.Failure, fileTitle);
+            return new ImportStatus(Core.Enums.Status.Error, fileTitle);
         }
         catch (Exception ex)
         {

@@ -927,12 +927,12 @@ public class DeviceService : IDeviceService
     }
     
     /// <summary>
-    /// Coil false means Number and true means Mass. This must agree with how Units converts back to
+    /// Coil false means ug and true means mg. This must agree with how Units converts back to
     /// a boolean when written.
     /// </summary>
     private static PmUnits ConvertBoolToPmUnits(bool data)
     {
-        return data is false ? PmUnits.Number : PmUnits.Mass;
+        return data is false ? PmUnits.ug : PmUnits.mg;
     }
     
     private static Endian ConvertBoolToEndian(bool data)

@@ -19,12 +19,12 @@ public class ModbusService(ILogger<ModbusService> logger) : IModbusService
     private const int LiveReadingRegisterCount = 71;
     private const int StartRegister = 0;
 
-    public (bool IsSuccess, string? Details) Connect(IDevice device)
+    public (bool, string) Connect(IDevice device)
     {
         try
         {
             //Set up comms for RS485
-            if (device.Protocol == Core.Enums.CommsProtocol.Rs485)
+            if (device.Protocol == Core.Enums.CommsProtocol.Serial)
             {
                 _modbusClient.SerialPort = device.ComPort;
                 // RS485 framing uses even parity and one stop bit, with a 2000 ms timeout against
@@ -40,7 +40,7 @@ public class ModbusService(ILogger<ModbusService> logger) : IModbusService
             }
 
             //Set up comms for TCP
-            if (device.Protocol == Core.Enums.CommsProtocol.Tcp)
+            if (device.Protocol == Core.Enums.CommsProtocol.Ethernet)
             {
                 _modbusClient.IPAddress = device.IpAddress;
                 _modbusClient.Port = device.PortNumber;

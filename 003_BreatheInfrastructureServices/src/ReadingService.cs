@@ -259,13 +259,13 @@ public class ReadingService : IReadingService
                 // there is no reading, and only the device name when there are no matching keys.
                 if(item.Key.Contains("PM") || item.Key.Contains("TSP"))
                 {
-                    if (units == PmUnits.ugm3)
+                    if (units == PmUnits.ug)
                     {
                         sb.Append($"<br>{item.Key} - {item.Value}{units}/m3");
                     }
                     else 
                     {
-                        // Any unit other than ugm3 gets the value divided by 1000, so 2500 becomes
+                        // Any unit other than ug gets the value divided by 1000, so 2500 becomes
                         // 2.5.
                         sb.Append($"<br>{item.Key} - {item.Value/1000}{units}/m3");
                     }

@@ -319,9 +319,9 @@ public class MongoDbRepository : IGenericRepository, IReadingRepository
     {
         try
         {
-            // Only the Windows default install folder is checked, so every other platform reports
+            // Only the Windows default install folder is checked (OperatingSystem holds "WINDOWS"), so every other platform reports
             // false.
-            return MultiPlatform.OperatingSystem == "Windows" ? Directory.Exists(WindowsInstallLocation) : false;
+            return MultiPlatform.OperatingSystem == "WINDOWS" ? Directory.Exists(WindowsInstallLocation) : false;
         }
         catch (Exception ex)
         {
