@@ -49,7 +49,7 @@ namespace Breathe.Blazor.Pages
                     {
                         // This starting title holds only until the first chart refresh, when
                         // UpdateLiveChartAsync rewrites it from selectedUnits.
-                        Title = new Title { Text = "ug/m3" }
+                        Title = new Plotly.Blazor.LayoutLib.YAxisLib.Title { Text = "ug/m3" }
                     }
                 },
                 ShowLegend = true
@@ -234,7 +234,7 @@ namespace Breathe.Blazor.Pages
                 // This string must exactly match the option text in the markup and the comparisons
                 // in DisplayChartAsync and CheckTime.
                 selectedChartType = "Reading vs Time";
-                selectedUnits = PmUnits.Microgram;
+                selectedUnits = PmUnits.ug;
                 await GetDevicesAsync();
             }
             catch (Exception e)
@@ -308,7 +308,7 @@ namespace Breathe.Blazor.Pages
                     List<IReading> readings = new List<IReading>(enumerable);
                     await binsChart.AddTrace(chartService.CreateMeshSeries(readings, device));
                     // These are device-wide alarms, not per-sensor alarms. They are not scaled to
-                    // nanograms here.
+                    // mg here.
                     await DisplayDeviceAlarmsAsync(device, startDate, endDate);
                     alarmCount = alarms.Count;
                 }
@@ -442,7 +442,7 @@ namespace Breathe.Blazor.Pages
                 var sensorAlarms = new List<IAlarm>(enumerable);
                 alarms.AddRange(sensorAlarms);
                 alarmCount = alarms.Count;
-                if (selectedUnits == PmUnits.Nanogram)
+                if (selectedUnits == PmUnits.mg)
                 {
                     foreach (var alarm in sensorAlarms)
                     {
@@ -451,7 +451,7 @@ namespace Breathe.Blazor.Pages
                         // the annotations and the alarm table. For example, a reading of 25000
                         // becomes 25.
                         alarm.Rdg /= 1000;
-                        alarm.Units = PmUnits.Nanogram;
+                        alarm.Units = PmUnits.mg;
                     }
                 }
             }
@@ -523,7 +523,7 @@ namespace Breathe.Blazor.Pages
         {
             try
             {
-                // The axis title is built from the enum name, for example "Microgram/m3". This
+                // The axis title is built from the enum name, for example "ug/m3". This
                 // replaces the starting title "ug/m3" the first time it runs.
                 liveChartLayout.YAxis[0].Title.Text = $"{selectedUnits}/m3";
                 // Layout changes such as annotations and the axis title only appear on the chart

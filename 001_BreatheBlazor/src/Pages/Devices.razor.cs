@@ -211,7 +211,7 @@ public class Devices : ComponentBase
 
         // Download and Upload are offered only when the device has a real transport and the live
         // data service is not logging. While logging is running, only Save is available.
-        if (selectedDevice != null && selectedDevice.Protocol != CommsProtocol.None && !liveDataService.IsLogging)
+        if (selectedDevice != null && selectedDevice.Protocol != CommsProtocol.Offline && !liveDataService.IsLogging)
         {
             builder.OpenElement(74, "a");
             builder.AddAttribute(75, "class", "dropdown-item");
@@ -316,7 +316,7 @@ public class Devices : ComponentBase
 
             // Serial settings are rendered only for the Com protocol. Switching protocol hides
             // these fields but leaves their values on the device object.
-            if (selectedDevice.Protocol == CommsProtocol.Com)
+            if (selectedDevice.Protocol == CommsProtocol.Serial)
             {
                 builder.OpenElement(126, "div");
                 builder.AddAttribute(127, "class", "form-group");
@@ -390,7 +390,7 @@ public class Devices : ComponentBase
                 builder.CloseElement();
             }
 
-            if (selectedDevice.Protocol == CommsProtocol.ModbusTcp)
+            if (selectedDevice.Protocol == CommsProtocol.Ethernet)
             {
                 builder.OpenElement(158, "div");
                 builder.AddAttribute(159, "class", "form-group");
@@ -429,7 +429,7 @@ public class Devices : ComponentBase
 
             // The Modbus address and email option apply to both Modbus transports. For the None
             // protocol these fields stay hidden.
-            if (selectedDevice.Protocol == CommsProtocol.ModbusTcp || selectedDevice.Protocol == CommsProtocol.Com)
+            if (selectedDevice.Protocol == CommsProtocol.Ethernet || selectedDevice.Protocol == CommsProtocol.Serial)
             {
                 builder.OpenElement(179, "div");
                 builder.AddAttribute(180, "class", "form-group");
@@ -1351,7 +1351,7 @@ public class Devices : ComponentBase
                 await deviceService.UpdateAsync(selectedDevice);
 
                 // Settings are written to the device only over the Com or ModbusTcp transports.
-                if (selectedDevice.Protocol == CommsProtocol.Com || selectedDevice.Protocol == CommsProtocol.ModbusTcp)
+                if (selectedDevice.Protocol == CommsProtocol.Serial || selectedDevice.Protocol == CommsProtocol.Ethernet)
                 {
                     var success = await deviceService.SaveDeviceSettingsAsync(selectedDevice);
 

@@ -226,8 +226,8 @@ public class Index : ComponentBase, IDisposable
     {
         try
         {
-            // Only a Completed status refreshes the page; other import statuses are ignored.
-            if (importStatus == Status.Completed)
+            // Only a Success status refreshes the page; other import statuses are ignored.
+            if (importStatus == Status.Success)
             {
                 // SetupDisplayAsync reloads devices, alarms and counts and re-renders; the chart
                 // is redrawn separately afterwards because it is fed through JS interop calls on

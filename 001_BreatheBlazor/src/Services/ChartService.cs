@@ -61,7 +61,7 @@ public class ChartService : IChartService
 
                             var calibratedValue = sensorPair.Value;
 
-                            if (units == PmUnits.ug_m3) // Scenario for Ug/m3
+                            if (units == PmUnits.ug) // Scenario for Ug/m3
                             {
                                 values.Add(calibratedValue);
                                 break;
@@ -194,7 +194,7 @@ public class ChartService : IChartService
 
                         // The unit is taken from device.Settings and not from a parameter, so all
                         // traces use the device's current unit.
-                        if (device.Settings.Units == PmUnits.ug_m3) // Scenario for Ug/m3
+                        if (device.Settings.Units == PmUnits.ug) // Scenario for Ug/m3
                         {
                             pmA_Values.Add(r.Rdgs.ElementAt(sensorIndex).Value);
                         }
@@ -208,7 +208,7 @@ public class ChartService : IChartService
                     {
                         pmB_Timestamps.Add(r.Ts.ToLocalTime());
 
-                        if (device.Settings.Units == PmUnits.ug_m3) // Scenario for Ug/m3
+                        if (device.Settings.Units == PmUnits.ug) // Scenario for Ug/m3
                         {
                             pmB_Values.Add(r.Rdgs.ElementAt(sensorIndex + 1).Value);
                         }
@@ -222,7 +222,7 @@ public class ChartService : IChartService
                     {
                         pmC_Timestamps.Add(r.Ts.ToLocalTime());
 
-                        if (device.Settings.Units == PmUnits.ug_m3) // Scenario for Ug/m3
+                        if (device.Settings.Units == PmUnits.ug) // Scenario for Ug/m3
                         {
                             pmC_Values.Add(r.Rdgs.ElementAt(sensorIndex + 2).Value);
                         }
@@ -236,7 +236,7 @@ public class ChartService : IChartService
                     {
                         pmD_Timestamps.Add(r.Ts.ToLocalTime());
 
-                        if (device.Settings.Units == PmUnits.ug_m3) // Scenario for Ug/m3
+                        if (device.Settings.Units == PmUnits.ug) // Scenario for Ug/m3
                         {
                             pmD_Values.Add(r.Rdgs.ElementAt(sensorIndex + 3).Value);
                         }

@@ -17,7 +17,7 @@ namespace Breathe.Blazor.Shared
 {
     /// <summary>
     /// Drop zone that imports .trx files one at a time through the CSV service, then publishes
-    /// Status.IMPORT once all files are handled.
+    /// Status.Success once all files are handled.
     /// </summary>
     public class ImportFiles : ComponentBase
     {
@@ -118,7 +118,7 @@ namespace Breathe.Blazor.Shared
 
                 // The import event is published even when every file was rejected. An exception
                 // skips it.
-                messageHub.Publish(Status.IMPORT);
+                messageHub.Publish(Status.Success);
             }
             catch (Exception ex)
             {
@@ -134,16 +134,16 @@ namespace Breathe.Blazor.Shared
 
         private void DisplayToast(ImportStatus importStatus, string filename)
         {
-            // Statuses other than IMPORT, DUPLICATE and ERROR show no toast.
+            // Statuses other than Success, Duplicate and Error show no toast.
             switch(importStatus.Status)
             {
-                case Status.IMPORT: 
+                case Status.Success: 
                     toastService.ShowSuccess(filename + " imported"); break;
 
-                case Status.DUPLICATE:
+                case Status.Duplicate:
                     toastService.ShowWarning(filename + " has already been imported"); break;
 
-                case Status.ERROR:
+                case Status.Error:
                     toastService.ShowError("There was an error importing the file " + filename); break;
             }
         }
