@@ -16,6 +16,7 @@ builder.Services.AddBlazoredToast();
 builder.Services.AddScoped<IModalService, ModalService>();
 
 var app = builder.Build();
+app.Services.StartMessageHubSubscribers();
 
 // SB Admin 2 with Bootstrap 4, jQuery and Font Awesome, installed from npm at build time.
 app.UseStaticFiles(new StaticFileOptions

@@ -37,4 +37,16 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<ICsvService, CsvService>();
         return services;
     }
+
+    /// <summary>
+    /// Creates the services that subscribe to the message hub in their constructors, so that a
+    /// renamed device reaches its alarms, files and reading history whichever page is opened first.
+    /// </summary>
+    public static IServiceProvider StartMessageHubSubscribers(this IServiceProvider services)
+    {
+        services.GetRequiredService<IAlarmService>();
+        services.GetRequiredService<IAirxFileService>();
+        services.GetRequiredService<IReadingHistoryService>();
+        return services;
+    }
 }

@@ -4,6 +4,7 @@ using Breathe.Infrastructure;
 using Breathe.Infrastructure.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
+using MongoDB.Driver;
 
 namespace Breathe.Tests;
 
@@ -27,7 +28,15 @@ public sealed class DatabaseFixture : IDisposable
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
 
-    public Task ClearAsync() => Get<IGenericRepository>().ClearDatabaseAsync();
+    /// <summary>
+    /// Empties the database; the sample device's readings too, which ClearDatabaseAsync leaves
+    /// once the device itself is deleted.
+    /// </summary>
+    public async Task ClearAsync()
+    {
+        await Get<IGenericRepository>().ClearDatabaseAsync();
+        await new MongoClient(ConnectionString).GetDatabase("Breathe").DropCollectionAsync("RdgAX1234");
+    }
 
     public void Dispose() => Services.Dispose();
 }
