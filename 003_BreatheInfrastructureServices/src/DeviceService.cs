@@ -873,7 +873,7 @@ public class DeviceService : IDeviceService
                 device.Settings.AverageBTimespan,
                 Convert.ToUInt16(GetModbusBaudRates().IndexOf(device.Settings.BaudRate)),
                 Convert.ToUInt16(device.Settings.SlaveId),
-                Convert.ToUInt16(device.Settings.ParticleDensity * 100)
+                Convert.ToUInt16(device.Settings.ParticleDensity * 1000)
             }.ToArray();
         }
         catch (Exception exception)
@@ -913,7 +913,7 @@ public class DeviceService : IDeviceService
                 device.Settings.AlarmBEnabled,
                 device.Settings.RelayAOverride,
                 device.Settings.RelayBOverride,
-                Convert.ToBoolean(device.Settings.Endian),
+                device.Settings.Endian == Endian.Big,
                 device.Settings.ByteSwap
             }.ToArray();
         }

@@ -61,7 +61,8 @@ public class PageTests(DatabaseFixture fixture)
         page.WaitForAssertion(() => Assert.Contains("AirXD AX56789", page.Markup));
 
         page.WaitForAssertion(() => page.Find("a.dropdown-item:contains('AirXD AX1234')").Click());
-        page.WaitForElement("#deviceName").Input("Quarry North");
+        page.WaitForAssertion(() => Assert.Contains(TrxData.FileTitle, page.Find("#filesPill").TextContent));
+        page.Find("#deviceName").Input("Quarry North");
         page.Find("a.dropdown-item:contains('Save')").Click();
         toasts.WaitForAssertion(() => Assert.Contains("Device updated", toasts.Markup));
         var repository = fixture.Get<IGenericRepository>();

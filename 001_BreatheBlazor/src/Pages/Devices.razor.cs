@@ -314,7 +314,7 @@ public class Devices : ComponentBase
             builder.CloseElement();
             builder.CloseElement();
 
-            // Serial settings are rendered only for the Com protocol. Switching protocol hides
+            // Serial settings are rendered only for the Serial protocol. Switching protocol hides
             // these fields but leaves their values on the device object.
             if (selectedDevice.Protocol == CommsProtocol.Serial)
             {
@@ -427,7 +427,7 @@ public class Devices : ComponentBase
                 builder.CloseElement();
             }
 
-            // The Modbus address and email option apply to both Modbus transports. For the None
+            // The Modbus address and email option apply to both Modbus transports. For the Offline
             // protocol these fields stay hidden.
             if (selectedDevice.Protocol == CommsProtocol.Ethernet || selectedDevice.Protocol == CommsProtocol.Serial)
             {
@@ -1350,7 +1350,7 @@ public class Devices : ComponentBase
                 // device, so the database is updated even if the device write then fails.
                 await deviceService.UpdateAsync(selectedDevice);
 
-                // Settings are written to the device only over the Com or ModbusTcp transports.
+                // Settings are written to the device only over the Serial or Ethernet transports.
                 if (selectedDevice.Protocol == CommsProtocol.Serial || selectedDevice.Protocol == CommsProtocol.Ethernet)
                 {
                     var success = await deviceService.SaveDeviceSettingsAsync(selectedDevice);
