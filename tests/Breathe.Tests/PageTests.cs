@@ -85,12 +85,7 @@ public class PageTests(DatabaseFixture fixture)
         using var context = PageContext.Create();
         var page = context.Render<Alarms>();
 
-        page.WaitForElement("option[value='AX1234']");
-        page.FindAll("select[multiple]")[0].Change(new[] { "AX1234" });
-        page.WaitForElement("option[value='PM 1']");
-        page.FindAll("select[multiple]")[1].Change(new[] { "PM 1" });
-        page.Find("#startDate").Change(DateTime.UtcNow.Date.AddDays(-1).ToString("yyyy-MM-ddTHH:mm"));
-        page.Find("#endDate").Change(DateTime.UtcNow.Date.AddDays(1).ToString("yyyy-MM-ddTHH:mm"));
+        ChooseTheSampleDevicePm1AndToday(page);
         page.Find("button:contains('View')").Click();
 
         page.WaitForAssertion(() =>
@@ -111,12 +106,7 @@ public class PageTests(DatabaseFixture fixture)
         var toasts = context.Render<BlazoredToasts>();
         var page = context.Render<DataAnalysis>();
 
-        page.WaitForElement("option[value='AX1234']");
-        page.FindAll("select[multiple]")[0].Change(new[] { "AX1234" });
-        page.WaitForElement("option[value='PM 1']");
-        page.FindAll("select[multiple]")[1].Change(new[] { "PM 1" });
-        page.Find("#startDate").Change(DateTime.UtcNow.Date.AddDays(-1).ToString("yyyy-MM-ddTHH:mm"));
-        page.Find("#endDate").Change(DateTime.UtcNow.Date.AddDays(1).ToString("yyyy-MM-ddTHH:mm"));
+        ChooseTheSampleDevicePm1AndToday(page);
         page.Find("a.dropdown-item:contains('View Chart')").Click();
 
         page.WaitForAssertion(() =>
@@ -176,6 +166,17 @@ public class PageTests(DatabaseFixture fixture)
     {
         public Core.Interfaces.IAppSettings Get() => new AppSettings { ConnectionString = "mongodb://127.0.0.1:1/?serverSelectionTimeoutMS=500" };
         public bool Save(Core.Interfaces.IAppSettings appSettings) => true;
+    }
+
+    /// <summary>Picks AX1234, its PM 1 sensor, and from yesterday to tomorrow, as Alarms and Data Analysis offer them.</summary>
+    private static void ChooseTheSampleDevicePm1AndToday(IRenderedComponent<IComponent> page)
+    {
+        page.WaitForElement("option[value='AX1234']");
+        page.FindAll("select[multiple]")[0].Change(new[] { "AX1234" });
+        page.WaitForElement("option[value='PM 1']");
+        page.FindAll("select[multiple]")[1].Change(new[] { "PM 1" });
+        page.Find("#startDate").Change(DateTime.UtcNow.Date.AddDays(-1).ToString("yyyy-MM-ddTHH:mm"));
+        page.Find("#endDate").Change(DateTime.UtcNow.Date.AddDays(1).ToString("yyyy-MM-ddTHH:mm"));
     }
 
     private static async Task WaitForAsync(Func<Task<bool>> condition)
