@@ -319,8 +319,8 @@ public class MongoDbRepository : IGenericRepository, IReadingRepository
     {
         try
         {
-            // Only the Windows default install folder is checked (OperatingSystem holds "WINDOWS"), so every other platform reports
-            // false.
+            // Only the Windows default install folder is checked (OperatingSystem holds "WINDOWS"),
+            // so every other platform reports false.
             return MultiPlatform.OperatingSystem == "WINDOWS" ? Directory.Exists(WindowsInstallLocation) : false;
         }
         catch (Exception ex)
