@@ -13,6 +13,8 @@ internal static class PageContext
 {
     public static BunitContext Create(Action<IServiceCollection>? configure = null)
     {
+        // The first page of a run waits on a cold database connection, so waits get longer than the default second.
+        BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(10);
         var context = new BunitContext();
         context.JSInterop.Mode = JSRuntimeMode.Loose;
         context.Services.AddLogging();
