@@ -324,11 +324,12 @@ namespace Breathe.Infrastructure.Services
             if (device.LatestReading.Rdgs[checkAlarm.Key] >= checkAlarm.Value)
             {
               bool alarmAlreadyExists = false;
-              // At most one open alarm per sensor is expected. A repeat reading over the threshold
-              // only moves its EndTime in memory; the store is updated only when the alarm clears.
+              // At most one open alarm per device and sensor is expected. A repeat reading over the
+              // threshold only moves its EndTime in memory; the store is updated only when the alarm
+              // clears.
               foreach (IAlarm alarm in existingAlarms)
               {
-                if (alarm.Sensor == checkAlarm.Key)
+                if (alarm.Sensor == checkAlarm.Key && alarm.SerNo == device.SerNo)
                 {
                   alarmAlreadyExists = true;
                   alarm.EndTime = DateTime.SpecifyKind(DateTime.UtcNow, DateTimeKind.Utc);
@@ -360,7 +361,7 @@ namespace Breathe.Infrastructure.Services
               Alarm? alarmToRemove = null;
               foreach (IAlarm alarm in existingAlarms)
               {
-                if (alarm.Sensor == checkAlarm.Key)
+                if (alarm.Sensor == checkAlarm.Key && alarm.SerNo == device.SerNo)
                 {
                   alarm.EndTime = DateTime.SpecifyKind(DateTime.UtcNow, DateTimeKind.Utc);
                   device.Color = "green";

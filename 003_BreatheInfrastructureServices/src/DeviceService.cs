@@ -451,9 +451,9 @@ public class DeviceService : IDeviceService
     }
 
     /// <summary>
-    /// Adds any expected sensor name that is missing, without duplicating existing ones. Names must
-    /// be built in the same form as GetSensorNamesFromCsv so that matching entries are not added
-    /// twice.
+    /// Puts the expected sensor names first, in the register order the live readings and alarms
+    /// are read in; older names not among them stay after those. Names must be built in the same
+    /// form as GetSensorNamesFromCsv so that matching entries are not added twice.
     /// </summary>
     public bool UpdateSensors(IDevice device)
     {
@@ -493,13 +493,8 @@ public class DeviceService : IDeviceService
                 "Status"
             };
             
-            foreach (var nextItem in itemsToCheck)
-            {
-                if (!device.Settings.Sensors.Contains(nextItem))
-                {
-                    device.Settings.Sensors.Add(nextItem);
-                }    
-            }
+            device.Settings.Sensors.RemoveAll(itemsToCheck.Contains);
+            device.Settings.Sensors.InsertRange(0, itemsToCheck);
 
             returnValue = true;
         }

@@ -10,10 +10,11 @@ namespace Breathe.Tests;
 
 /// <summary>The device jobs against the AirXD stand-in on 127.0.0.1.</summary>
 [Collection("Database")]
-public sealed class DeviceTests : IDisposable
+public sealed class DeviceTests : IAsyncLifetime
 {
     private readonly DatabaseFixture _fixture;
-    private readonly AirxdDevice _airxd = AirxdDevice.Load(Path.Combine(AppContext.BaseDirectory, "Data", "airxd.sample.json"));
+    private static readonly string SamplePath = Path.Combine(AppContext.BaseDirectory, "Data", "airxd.sample.json");
+    private readonly AirxdDevice _airxd = AirxdDevice.Load(SamplePath);
 
     public DeviceTests(DatabaseFixture fixture)
     {
@@ -21,12 +22,17 @@ public sealed class DeviceTests : IDisposable
         _airxd.Start(0);
     }
 
-    public void Dispose() => _airxd.Stop();
+    public Task InitializeAsync() => _fixture.ClearAsync();
 
-    private async Task<IDevice> AddDeviceAsync(string serialNumber = "AXD0001")
+    public Task DisposeAsync()
     {
-        await _fixture.ClearAsync();
-        var device = new Device(serialNumber) { Protocol = CommsProtocol.Ethernet, IpAddress = "127.0.0.1", PortNumber = _airxd.Port };
+        _airxd.Stop();
+        return Task.CompletedTask;
+    }
+
+    private async Task<IDevice> AddDeviceAsync(string serialNumber = "AXD0001", AirxdDevice? airxd = null)
+    {
+        var device = new Device(serialNumber) { Protocol = CommsProtocol.Ethernet, IpAddress = "127.0.0.1", PortNumber = (airxd ?? _airxd).Port };
         await _fixture.Get<IDeviceService>().SaveAsync(device);
         return (await _fixture.Get<IDeviceService>().GetBySerialNumberAsync(serialNumber))!;
     }
@@ -112,6 +118,61 @@ public sealed class DeviceTests : IDisposable
         var readings = await _fixture.Get<IReadingService>().GetReadingsForDeviceBetweenDatesAsync("AXD0001", DateTime.UtcNow.AddHours(-1), DateTime.UtcNow.AddHours(1));
         Assert.True(readings.Count() >= 2);
         Assert.Single(smtp.Messages);
+    }
+
+    [Fact]
+    public async Task TwoDevicesLoggedTogether_OneUnderItsThresholdLeavesTheOthersAlarmOpenAndEMailedOnce()
+    {
+        var second = AirxdDevice.Load(SamplePath);
+        second.SerialNumber = "AXD0002";
+        second.Sensors[7] = 46.2;
+        second.Start(0);
+        using var smtp = new SmtpListener();
+        await _fixture.Get<IEmailService>().SaveEmailSettingsAsync(new EmailSettings { EmailAddress = "breathe@example.com", SmtpServer = "127.0.0.1", Port = smtp.Port });
+        var settingsService = _fixture.Get<IAppSettingsService>();
+        var appSettings = settingsService.Get();
+        appSettings.LoggingInterval = 1;
+        settingsService.Save(appSettings);
+        var device = await AddDeviceAsync();
+        device.SendEmailAlerts = true;
+        device.EmailAddress = "site@example.com";
+        var liveData = _fixture.Get<ILiveDataService>();
+        var alarms = _fixture.Get<IAlarmService>();
+
+        liveData.Add(device);
+        liveData.Add(await AddDeviceAsync("AXD0002", second));
+        await liveData.StartAsync(1);
+        await WaitForAsync(async () => (await _fixture.Get<IReadingService>().GetReadingsForDeviceBetweenDatesAsync("AXD0002", DateTime.UtcNow.AddHours(-1), DateTime.UtcNow.AddHours(1))).Count() >= 3);
+
+        var alarm = Assert.Single(await alarms.GetAllForDeviceAsync("AXD0001"));
+        Assert.Equal(alarm.StartTime, alarm.EndTime);
+        Assert.Contains("92.4", await smtp.WaitForMessageAsync());
+        Assert.Single(smtp.Messages);
+
+        // The open alarm is ended before logging stops, so the shared live data service holds none.
+        _airxd.Sensors[7] = 60;
+        await WaitForAsync(async () => (await alarms.GetAllForDeviceAsync("AXD0001")).Single().EndTime > alarm.StartTime);
+        await liveData.StopAsync();
+        liveData.Remove("AXD0001");
+        liveData.Remove("AXD0002");
+        second.Stop();
+    }
+
+    [Fact]
+    public async Task ADeviceFirstImportedFromATrxFile_IsReadLiveUnderTheRegisterNames()
+    {
+        await _fixture.Get<ICsvService>().ProcessCsvFileAsync(TrxData.Text(), TrxData.FileTitle);
+        _airxd.SerialNumber = "AX1234";
+        var deviceService = _fixture.Get<IDeviceService>();
+        var device = (await deviceService.GetBySerialNumberAsync("AX1234"))!;
+        device.Protocol = CommsProtocol.Ethernet;
+        device.IpAddress = "127.0.0.1";
+        device.PortNumber = _airxd.Port;
+
+        Assert.True((await deviceService.GetDeviceSettingsAndReadingAsync(device)).Item1);
+
+        Assert.Equal(48.6, device.LatestReading.Rdgs["PM 2:5"]);
+        Assert.Equal(["PM 1", "PM 10"], device.LiveAlarms.Keys);
     }
 
     private static async Task WaitForAsync(Func<Task<bool>> condition)
