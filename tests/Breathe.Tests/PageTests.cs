@@ -1,6 +1,8 @@
+using AirxdStandIn;
 using Blazored.Modal;
 using Blazored.Toast;
 using Breathe.Blazor.Pages;
+using Breathe.Core.Enums;
 using Breathe.Core.Models;
 using Breathe.Core.Repositories;
 using Breathe.Core.Services;
@@ -8,6 +10,8 @@ using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.Extensions.DependencyInjection;
+using System.Net;
+using System.Net.Sockets;
 
 namespace Breathe.Tests;
 
@@ -75,6 +79,41 @@ public class PageTests(DatabaseFixture fixture)
         modals.Find("button:contains('Yes')").Click();
         await WaitForAsync(async () => await fixture.Get<IDeviceService>().GetBySerialNumberAsync("AX1234") is null);
         page.WaitForAssertion(() => Assert.DoesNotContain("AX1234", page.Find(".col-xl-3").TextContent));
+    }
+
+    [Fact]
+    public async Task Devices_ADownloadOrUploadThatThrowsShowsTheDetailsAgain_AndAnotherDeviceMustBeDownloadedBeforeUpload()
+    {
+        await fixture.ClearAsync();
+        var airxd = AirxdDevice.Load(Path.Combine(AppContext.BaseDirectory, "Data", "airxd.sample.json"));
+        airxd.Start(0);
+        // A device that takes the connection and never answers, so each read or write times out.
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        var deviceService = fixture.Get<IDeviceService>();
+        await deviceService.SaveAsync(new Device("AXD0001") { Protocol = CommsProtocol.Ethernet, IpAddress = "127.0.0.1", PortNumber = airxd.Port });
+        await deviceService.SaveAsync(new Device("AXD0002") { Protocol = CommsProtocol.Ethernet, IpAddress = "127.0.0.1", PortNumber = airxd.Port });
+        using var context = PageContext.Create();
+        var toasts = context.Render<BlazoredToasts>();
+        var page = context.Render<Devices>();
+
+        page.WaitForElement("a.dropdown-item:contains('AirXD AXD0001')").Click();
+        page.WaitForElement("a.dropdown-item:contains('Download Settings')").Click();
+        page.WaitForElement("#activities-pill");
+        page.Find("#port").Change(((IPEndPoint)silent.LocalEndpoint).Port.ToString());
+        page.Find("a.dropdown-item:contains('Upload Settings')").Click();
+        toasts.WaitForAssertion(() => Assert.Contains("An error has occurred", toasts.Markup));
+        page.WaitForElement("#deviceName");
+
+        page.Find("a.dropdown-item:contains('Download Settings')").Click();
+        toasts.WaitForAssertion(() => Assert.Equal(2, toasts.FindAll(".blazored-toast-error").Count));
+        page.WaitForElement("#deviceName");
+
+        page.Find("a.dropdown-item:contains('AirXD AXD0002')").Click();
+        page.WaitForAssertion(() => Assert.Contains("AXD0002", page.Find("#serNo").GetAttribute("value")));
+        Assert.Empty(page.FindAll("#activities-pill"));
+        silent.Stop();
+        airxd.Stop();
     }
 
     [Fact]

@@ -186,8 +186,8 @@ public class Devices : ComponentBase
         builder.AddMarkupContent(58, "<li class=\"nav-item\"><a class=\"nav-link active\" id=\"about-pill\" href=\"#aboutPill\" data-toggle=\"tab\" role=\"tab\" aria-controls=\"about\" aria-selected=\"true\">About</a></li>\r\n                    ");
         builder.AddMarkupContent(59, "<li class=\"nav-item\"><a class=\"nav-link\" id=\"location-pill\" href=\"#locationPill\" data-toggle=\"tab\" role=\"tab\" aria-controls=\"activities\" aria-selected=\"false\">Location</a></li>");
 
-        // The Settings pill appears only after a download in this session has succeeded.
-        // DownloadAsync is the only place shown that sets the flag.
+        // The Settings pill appears only after a download of the selected device has succeeded.
+        // DownloadAsync sets the flag and SelectDeviceAsync clears it.
         if (deviceSettingsDownloaded)
         {
             builder.AddMarkupContent(60, "<li class=\"nav-item\"><a class=\"nav-link\" id=\"activities-pill\" href=\"#activitiesPill\" data-toggle=\"tab\" role=\"tab\" aria-controls=\"activities\" aria-selected=\"false\">Settings</a></li>");
@@ -1137,8 +1137,9 @@ public class Devices : ComponentBase
         try
         {
             // The lookup result replaces the current selection. Files and alarms are loaded only
-            // when a device is found.
+            // when a device is found. The new device must be downloaded before it can be uploaded.
             selectedDevice = await deviceService.GetBySerialNumberAsync(serialNumber);
+            deviceSettingsDownloaded = false;
             selectedDevices.Clear();
             selectedDevices.Add(selectedDevice);
 
@@ -1329,6 +1330,7 @@ public class Devices : ComponentBase
         {
             logger.LogError(ex, "DownloadAsync");
             toastService.ShowError($"An error has occurred: {ex.Message}");
+            isLoading = false;
         }
     }
 
@@ -1342,7 +1344,7 @@ public class Devices : ComponentBase
         {
             isLoading = true;
 
-            // Upload goes ahead only with a selected device, a successful download in this session
+            // Upload goes ahead only with a selected device, a successful download of this device
             // and settings the service accepts. Otherwise the method returns without any message.
             if (selectedDevice != null && deviceSettingsDownloaded && deviceService.CheckDeviceSettingsAreValid(selectedDevice.Settings))
             {
@@ -1372,6 +1374,7 @@ public class Devices : ComponentBase
         {
             logger.LogError(ex, "UploadAsync");
             toastService.ShowError($"An error has occurred: {ex.Message}");
+            isLoading = false;
         }
     }
 
