@@ -1,3 +1,4 @@
+using Breathe.Blazor.Services;
 using Breathe.Core.Enums;
 using Breathe.Core.Helpers;
 using Breathe.Core.Models;
@@ -144,6 +145,20 @@ public class RulesTests
     {
         Assert.Equal("45 mins", Utilities.ConvertMinsToString("45"));
         Assert.Equal("1 hr 30 mins", Utilities.ConvertMinsToString("90"));
+    }
+
+    [Fact]
+    public void CreateLiveChart_BuildsOnlyTheSelectedTraces_AndNoneForADeviceWithNoReadingsYet()
+    {
+        var chartService = new ChartService(NullLogger<ChartService>.Instance);
+        var device = new Device("AX1234");
+        Assert.Empty(chartService.CreateLiveChart(device.ReadingHistory, device, 4, true, false, false, false));
+
+        // Five values from offset 4, so traces B to D would read past the end.
+        device.ReadingHistory.Add(new Reading(DateTime.UtcNow, [], new[] { "Temp", "RH", "Flow", "Status", "PM 1" }.ToDictionary(name => name, _ => 12.5)));
+        var trace = Assert.Single(chartService.CreateLiveChart(device.ReadingHistory, device, 4, true, false, false, false));
+        Assert.Equal("AirXD AX1234 PM 1 ug/m3", trace.Name);
+        Assert.Equal([12.5], trace.Y);
     }
 
     /// <summary>The 24 header lines of a .trx file, as the Trx test data holds them.</summary>

@@ -248,44 +248,43 @@ public class ChartService : IChartService
                 }
             }
 
-            // All four traces are built, even the ones not selected. Their names read keys from
-            // device.ReadingHistory[0] at all four offsets. That means ReadingHistory must be
-            // non-empty and its first entry must hold sensorIndex + 4 keys, whichever flags are
-            // set.
-            var pmAScatterPlot = new Scatter
+            // Only the selected traces are built, and none while ReadingHistory is empty, because
+            // their names read keys from device.ReadingHistory[0] at their own offsets.
+            var hasHistory = device.ReadingHistory.Count > 0;
+            var pmAScatterPlot = pmaSelected && hasHistory ? new Scatter
             {
                 X = pmA_Timestamps,
                 Y = pmA_Values,
                 Name = $"{device.Name} {device.ReadingHistory[0].Rdgs.ElementAt(sensorIndex).Key} {device.Settings.Units}/m3" // Name the line with device and sensor name
-            };
+            } : null;
 
-            var pmBScatterPlot = new Scatter
+            var pmBScatterPlot = pmbSelected && hasHistory ? new Scatter
             {
                 X = pmB_Timestamps,
                 Y = pmB_Values,
                 Name = $"{device.Name} {device.ReadingHistory[0].Rdgs.ElementAt(sensorIndex + 1).Key} {device.Settings.Units}/m3" // Name the line with device and sensor name
-            };
+            } : null;
 
-            var pmCScatterPlot = new Scatter
+            var pmCScatterPlot = pmcSelected && hasHistory ? new Scatter
             {
                 X = pmC_Timestamps,
                 Y = pmC_Values,
                 Name = $"{device.Name} {device.ReadingHistory[0].Rdgs.ElementAt(sensorIndex + 2).Key} {device.Settings.Units}/ m3" // Name the line with device and sensor name
-            };
+            } : null;
 
-            var pmDScatterPlot = new Scatter
+            var pmDScatterPlot = pmdSelected && hasHistory ? new Scatter
             {
                 X = pmD_Timestamps,
                 Y = pmD_Values,
                 Name = $"{device.Name} {device.ReadingHistory[0].Rdgs.ElementAt(sensorIndex + 3).Key} {device.Settings.Units}/m3" // Name the line with device and sensor name
-            };
+            } : null;
 
-            // Traces are added in A to D order, and only for the selected flags. With no flags
-            // set, the result is an empty list.
-            if (pmaSelected) scatterList.Add(pmAScatterPlot);
-            if (pmbSelected) scatterList.Add(pmBScatterPlot);
-            if (pmcSelected) scatterList.Add(pmCScatterPlot);
-            if (pmdSelected) scatterList.Add(pmDScatterPlot);
+            // Traces are added in A to D order, and only those built above. With no flags set, or
+            // no history, the result is an empty list.
+            if (pmAScatterPlot != null) scatterList.Add(pmAScatterPlot);
+            if (pmBScatterPlot != null) scatterList.Add(pmBScatterPlot);
+            if (pmCScatterPlot != null) scatterList.Add(pmCScatterPlot);
+            if (pmDScatterPlot != null) scatterList.Add(pmDScatterPlot);
 
             return scatterList;
         }
@@ -345,9 +344,8 @@ public class ChartService : IChartService
             {
                 List<Bar> barList = new();
 
-                // Names are taken before the null filter below. A null entry in the list therefore
-                // throws here, before that check is ever reached.
-                IEnumerable<string> devices = readings.Select(x => x.Name).Distinct();
+                // Null entries are skipped here as in the loop below.
+                IEnumerable<string> devices = readings.Where(x => x != null).Select(x => x.Name).Distinct();
 
                 foreach (var name in devices)
                 {
@@ -390,7 +388,7 @@ public class ChartService : IChartService
     }
 
     /// <summary>
-    /// Marks a point in time at Y = 0, with arrowhead style 117. The default offset of -40 places
+    /// Marks a point in time at Y = 0, with arrowhead style 1. The default offset of -40 places
     /// the label 40 px above the point. An empty or null text throws ArgumentNullException, and
     /// that exception is logged and rethrown.
     /// </summary>
@@ -409,7 +407,7 @@ public class ChartService : IChartService
                 Y = 0,
                 Text = text,
                 ShowArrow = true,
-                Arrowhead = 117,
+                Arrowhead = 1,
                 Ax = xOffset,
                 Ay = yOffset,
                 XRef = "X",
