@@ -58,6 +58,7 @@ public class Index : ComponentBase, IDisposable
     private long TotalDevices;
     private long TotalAlarms;
     private CancellationTokenSource cts = new();
+    private Guid subscriptionToken;
     #endregion
 
     protected override async Task OnInitializedAsync()
@@ -68,10 +69,8 @@ public class Index : ComponentBase, IDisposable
             // Dispose cancels this one.
             cts = new CancellationTokenSource();
 
-            // The subscription token returned by Subscribe is discarded, so Dispose cannot
-            // unsubscribe; the handler keeps this component reachable from the hub for as long as
-            // the hub lives.
-            _ = messageHub.Subscribe<Status>(async p => await FileImportedAsync(p));
+            // The subscription token is kept so that Dispose can unsubscribe.
+            subscriptionToken = messageHub.Subscribe<Status>(async p => await FileImportedAsync(p));
             // Window start fixed at component initialisation; the header and the chart query both
             // use it, while the end is DateTime.Now at each call. For example, opened on 31 May it
             // starts on 1 May.
@@ -105,8 +104,7 @@ public class Index : ComponentBase, IDisposable
                 return;
             }
 
-            // Alarms must be loaded before DisplayStatsAsync, because TotalAlarms is taken from
-            // alarms.Count and is not queried separately.
+            // The totals are queried separately from the lists of devices and recent alarms.
             await GetDevicesAsync(cts.Token);
             await DisplayAlarmsAsync(cts.Token);
             await DisplayStatsAsync(cts.Token);
@@ -155,9 +153,8 @@ public class Index : ComponentBase, IDisposable
             }
 
             TotalDevices = await deviceService.CountAllAsync();
-            // This counts only the alarms loaded above, at most 30, not every alarm in the store;
-            // with 45 stored alarms the card still shows 30.
-            TotalAlarms = alarms.Count;
+            // Every alarm in the store is counted, not only the 30 loaded above.
+            TotalAlarms = await alarmService.CountAllAsync();
         }
         catch (Exception ex)
         {
@@ -170,10 +167,9 @@ public class Index : ComponentBase, IDisposable
     {
         try
         {
-            // The Clear task is discarded rather than awaited, so the old traces may still be
-            // clearing while new ones are added; the exception handler below does not see a
-            // failure from Clear.
-            _ = chart.Clear(cancellationToken);
+            // Clear is awaited, so the old traces are gone before new ones are added and a failure
+            // from Clear reaches the exception handler below.
+            await chart.Clear(cancellationToken);
             // Assigning a new list replaces the reference held by the page, but the PlotlyChart
             // keeps whatever list it received as its Data parameter until the next render passes
             // this one.
@@ -248,6 +244,7 @@ public class Index : ComponentBase, IDisposable
         // Cancelling stops pending loads and the chart loop at their next IsCancellationRequested
         // check; the source itself is not disposed here.
         cts.Cancel();
+        messageHub.Unsubscribe(subscriptionToken);
         // There is no finalizer on this class, so this only follows the IDisposable pattern.
         GC.SuppressFinalize(this);
     }

@@ -16,7 +16,7 @@ namespace Breathe.Blazor.Shared
     /// Shown when the database cannot be found. It offers an automatic install and OS-specific
     /// manual steps for WINDOWS or OSX.
     /// </summary>
-    public class InstallDatabaseModal : ComponentBase
+    public class InstallDatabaseModal : ComponentBase, IDisposable
     {
         [CascadingParameter]
         private BlazoredModalInstance BlazoredModal { get; set; } = default!;
@@ -36,6 +36,8 @@ namespace Breathe.Blazor.Shared
         /// Holds up to 10 lines of installer output, newest first.
         /// </summary>
         private List<string> debugData = new();
+
+        private Guid subscriptionToken;
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
@@ -166,8 +168,13 @@ namespace Breathe.Blazor.Shared
             this.debugData = [];
 
             // Every string published on the message hub is treated as installer output and shown
-            // here.
-            this.messageHub.Subscribe<string>(async output => await UpdateDisplayAsync(output));
+            // here, until Dispose unsubscribes.
+            this.subscriptionToken = this.messageHub.Subscribe<string>(async output => await UpdateDisplayAsync(output));
+        }
+
+        public void Dispose()
+        {
+            this.messageHub.Unsubscribe(this.subscriptionToken);
         }
 
         private void OpenMongoDbWebsite()
@@ -192,17 +199,20 @@ namespace Breathe.Blazor.Shared
 
         private async Task UpdateDisplayAsync(string text)
         {
-            // Insert at 0 and remove the last item so the list keeps the newest 10 lines. With 10
-            // lines present, an 11th pushes the oldest out.
-            this.debugData.Insert(0, text);
-
-            if (this.debugData.Count > 10)
+            // Messages can arrive off the render thread, so the list is changed and re-rendered
+            // through InvokeAsync. Insert at 0 and remove the last item so the list keeps the
+            // newest 10 lines. With 10 lines present, an 11th pushes the oldest out.
+            await InvokeAsync(() =>
             {
-                this.debugData.RemoveAt(this.debugData.Count - 1);
-            }
+                this.debugData.Insert(0, text);
 
-            // Messages can arrive off the render thread, so re-rendering goes through InvokeAsync.
-            await InvokeAsync(StateHasChanged);
+                if (this.debugData.Count > 10)
+                {
+                    this.debugData.RemoveAt(this.debugData.Count - 1);
+                }
+
+                StateHasChanged();
+            });
         }
 
         private async Task InstallDatabaseAsync()

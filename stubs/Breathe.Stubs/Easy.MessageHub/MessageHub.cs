@@ -1,10 +1,11 @@
 // Stand-in for the Easy.MessageHub package, which no registry here serves.
-// Only the members the project calls: Subscribe<T>(Action<T>) and Publish<T>(T).
+// Only the members the project calls: Subscribe<T>(Action<T>), Unsubscribe(Guid) and Publish<T>(T).
 namespace Easy.MessageHub;
 
 public interface IMessageHub
 {
     Guid Subscribe<T>(Action<T> action);
+    void Unsubscribe(Guid token);
     void Publish<T>(T message);
 }
 
@@ -20,6 +21,14 @@ public class MessageHub : IMessageHub
             _subscriptions.Add((token, typeof(T), o => action((T)o)));
         }
         return token;
+    }
+
+    public void Unsubscribe(Guid token)
+    {
+        lock (_subscriptions)
+        {
+            _subscriptions.RemoveAll(s => s.Token == token);
+        }
     }
 
     /// <summary>
