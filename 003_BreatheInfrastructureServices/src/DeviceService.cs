@@ -658,6 +658,7 @@ public class DeviceService : IDeviceService
         catch (Exception exception)
         {
             _logger.LogError(exception, "SaveDeviceSettingsAsync");
+            _modbusService.Disconnect();
             throw;
         }
 
@@ -841,7 +842,8 @@ public class DeviceService : IDeviceService
             
             // The first eight registers set the device clock from current UTC time. The year is
             // sent as an offset from 2000, so 2031 is written as 31, followed by the local UTC
-            // offset as minutes and then hours.
+            // offset as minutes and then hours, each a signed 16-bit value, so -5 is written as
+            // 65531.
             returnValue = new List<ushort>
             {
                 Convert.ToUInt16(DateTime.UtcNow.Second),
@@ -850,8 +852,8 @@ public class DeviceService : IDeviceService
                 Convert.ToUInt16(DateTime.UtcNow.Day),
                 Convert.ToUInt16(DateTime.UtcNow.Month),
                 Convert.ToUInt16(DateTime.UtcNow.Year - 2000),
-                Convert.ToUInt16(Convert.ToInt16(utcOffset.Minutes)),
-                Convert.ToUInt16(Convert.ToInt16(utcOffset.Hours)),
+                unchecked((ushort)Convert.ToInt16(utcOffset.Minutes)),
+                unchecked((ushort)Convert.ToInt16(utcOffset.Hours)),
                 Convert.ToUInt16(device.Settings.PmA * 100),
                 Convert.ToUInt16(device.Settings.PmB * 100),
                 Convert.ToUInt16(device.Settings.PmC * 100),

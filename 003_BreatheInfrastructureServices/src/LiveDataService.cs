@@ -23,6 +23,7 @@ public class LiveDataService : ILiveDataService
     private List<IAlarm>? _triggeredAlarms = new();
     private List<IAlarm>? _historicalAlarms = new();
     private List<string>? _loggingStatuses = new();
+    private readonly SemaphoreSlim _logDataLock = new(1, 1);
     public LiveDataService(IReadingService readingService, IAlarmService alarmService,
         IDeviceService deviceService, IReadingHistoryService readingHistoryService,
         IAppSettingsService appSettingsService, ILogger<LiveDataService> logger)
@@ -96,8 +97,8 @@ public class LiveDataService : ILiveDataService
 
             _loggingTimer = new();
             _loggingTimer.Elapsed += LoggingTimer_Elapsed;
-            // The app setting is in seconds, so a value of 60 gives a 60000 ms poll period.
-            _loggingTimer.Interval = new TimeSpan(0, 0, _appSettingsService.Get().LoggingInterval).TotalMilliseconds;
+            // The interval is in seconds, so a value of 60 gives a 60000 ms poll period.
+            _loggingTimer.Interval = new TimeSpan(0, 0, loggingInterval).TotalMilliseconds;
             _loggingTimer.Start();
 
             _updateTimer = new();
@@ -176,33 +177,41 @@ public class LiveDataService : ILiveDataService
 
     private async Task LogData()
     {
+        // One poll runs at a time: a tick that comes while a poll is still running is skipped.
+        // The poll works on a copy of the device list, so an Add or Remove meanwhile can't shift it.
+        if (!await _logDataLock.WaitAsync(0))
+        {
+            return;
+        }
+
         try
         {
+            var devices = _loggingDevices!.ToList();
             // Devices are addressed by index and polled from the last to the first. One device's
             // failure is recorded and the loop moves on to the next.
-            for (var i = _loggingDevices.Count - 1; i >= 0; i--)
+            for (var i = devices.Count - 1; i >= 0; i--)
             {
-                var (IsSuccess, ErrorDetails) = await _deviceService.GetDeviceSettingsAndReadingAsync(_loggingDevices[i]);
+                var (IsSuccess, ErrorDetails) = await _deviceService.GetDeviceSettingsAndReadingAsync(devices[i]);
 
                 //Get the latest data
                 if (IsSuccess)
                 {
                     //Save the reading to the database
-                    await _readingService.SaveAsync(_loggingDevices[i].SerNo, _loggingDevices[i].LatestReading!);
+                    await _readingService.SaveAsync(devices[i].SerNo, devices[i].LatestReading!);
 
                     //Check the alarms
-                    await _alarmService.ProcessLiveDataAsync(_loggingDevices[i], _triggeredAlarms!, _historicalAlarms!);
+                    await _alarmService.ProcessLiveDataAsync(devices[i], _triggeredAlarms!, _historicalAlarms!);
 
                     //Check the max reading
-                    GetMaxReading(_loggingDevices[i]);
+                    GetMaxReading(devices[i]);
 
                     //Raise the status change event
-                    AddLoggingStatus($"Successfully downloaded data from " + _loggingDevices[i].Name);
+                    AddLoggingStatus($"Successfully downloaded data from " + devices[i].Name);
                 }
                 else
                 {
                     //Raise the status change event indicating that there was error downloading the data
-                    _loggingStatuses?.Add($"{DateTime.Now:yyyy-MM-dd HH:mm:ss} - Error, could not get the latest data for {_loggingDevices[i].Name} - {ErrorDetails}");
+                    AddLoggingStatus($"Error, could not get the latest data for {devices[i].Name} - {ErrorDetails}");
                 }
             }
 
@@ -215,6 +224,10 @@ public class LiveDataService : ILiveDataService
             AddLoggingStatus("Error - " + ex.Message);
             // Events are still raised on failure so listeners receive the error status.
             RaiseEvents();
+        }
+        finally
+        {
+            _logDataLock.Release();
         }
     }
 
@@ -242,7 +255,7 @@ public class LiveDataService : ILiveDataService
     {
         try
         {
-            foreach (var device in _loggingDevices)
+            foreach (var device in _loggingDevices!.ToList())
             {
                 // Each row stores the device's running peak, stamped with the current UTC time.
                 await _readingHistoryService.SaveAsync(new Core.Models.ReadingHistory(device.SerNo, device.Name, DateTime.SpecifyKind(DateTime.UtcNow, DateTimeKind.Utc), device.MaxReading));

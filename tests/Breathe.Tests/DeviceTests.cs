@@ -5,6 +5,8 @@ using Breathe.Core.Models;
 using Breathe.Core.Repositories;
 using Breathe.Core.Services;
 using Microsoft.Extensions.Logging.Abstractions;
+using System.Net;
+using System.Net.Sockets;
 
 namespace Breathe.Tests;
 
@@ -62,7 +64,7 @@ public sealed class DeviceTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task UploadedSettings_DownloadAgainUnchanged()
+    public async Task UploadedSettings_DownloadAgainUnchanged_FromAClockBehindUtc_AndAFailedUploadClosesTheConnection()
     {
         var device = await AddDeviceAsync();
         var deviceService = _fixture.Get<IDeviceService>();
@@ -78,7 +80,20 @@ public sealed class DeviceTests : IAsyncLifetime
         settings.Units = PmUnits.mg;
 
         Assert.True(deviceService.CheckDeviceSettingsAreValid(settings));
-        Assert.True(await deviceService.SaveDeviceSettingsAsync(device));
+        // A time zone five hours behind UTC all year, so the offset register holds -5.
+        var zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "America/Bogota");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            Assert.True(await deviceService.SaveDeviceSettingsAsync(device));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
+        Assert.Equal(unchecked((ushort)-5), _airxd.HoldingRegisters[7]);
 
         var fresh = (await deviceService.GetBySerialNumberAsync("AXD0001"))!;
         fresh.Settings = new DeviceSettings();
@@ -86,6 +101,17 @@ public sealed class DeviceTests : IAsyncLifetime
         Assert.Equal((1.5, 2.1, Endian.Little, false), (fresh.Settings.PmA, fresh.Settings.ParticleDensity, fresh.Settings.Endian, fresh.Settings.ByteSwap));
         Assert.Equal(("TSP", (ushort)120, (ushort)30, PmUnits.mg), (fresh.Settings.AlarmA, fresh.Settings.AlarmAThreshold, fresh.Settings.AverageBTimespan, fresh.Settings.Units));
         Assert.Equal(35.2, fresh.LatestReading.Rdgs["PM 1:5"]);
+
+        // A sensor name the device doesn't know fails after the connection is made.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        fresh.PortNumber = ((IPEndPoint)listener.LocalEndpoint).Port;
+        fresh.Settings.AlarmA = "No such sensor";
+        var accepted = listener.AcceptTcpClientAsync();
+        await Assert.ThrowsAnyAsync<Exception>(() => deviceService.SaveDeviceSettingsAsync(fresh));
+        using var connection = await accepted;
+        Assert.Equal(0, await connection.GetStream().ReadAsync(new byte[1]).AsTask().WaitAsync(TimeSpan.FromSeconds(5)));
+        listener.Stop();
     }
 
     [Fact]
@@ -129,9 +155,10 @@ public sealed class DeviceTests : IAsyncLifetime
         second.Start(0);
         using var smtp = new SmtpListener();
         await _fixture.Get<IEmailService>().SaveEmailSettingsAsync(new EmailSettings { EmailAddress = "breathe@example.com", SmtpServer = "127.0.0.1", Port = smtp.Port });
+        // The app setting is slower than the interval given to StartAsync, which is the one used.
         var settingsService = _fixture.Get<IAppSettingsService>();
         var appSettings = settingsService.Get();
-        appSettings.LoggingInterval = 1;
+        appSettings.LoggingInterval = 60;
         settingsService.Save(appSettings);
         var device = await AddDeviceAsync();
         device.SendEmailAlerts = true;
@@ -156,6 +183,34 @@ public sealed class DeviceTests : IAsyncLifetime
         liveData.Remove("AXD0001");
         liveData.Remove("AXD0002");
         second.Stop();
+    }
+
+    [Fact]
+    public async Task LiveLogging_KeepsTheTenNewestStatusesFirst_WhenDevicesCantBeReached()
+    {
+        var closed = new TcpListener(IPAddress.Loopback, 0);
+        closed.Start();
+        var closedPort = ((IPEndPoint)closed.LocalEndpoint).Port;
+        closed.Stop();
+        var liveData = _fixture.Get<ILiveDataService>();
+        List<string> statuses = [];
+        EventHandler<List<string>> onStatus = (_, e) => statuses = [.. e];
+        liveData.StatusUpdate += onStatus;
+        var serialNumbers = Enumerable.Range(0, 11).Select(i => $"AXD01{i:00}").ToList();
+        foreach (var serialNumber in serialNumbers)
+        {
+            liveData.Add(new Device(serialNumber) { Protocol = CommsProtocol.Ethernet, IpAddress = "127.0.0.1", PortNumber = closedPort });
+        }
+
+        await liveData.StartAsync(60);
+        await liveData.StopAsync();
+        liveData.StatusUpdate -= onStatus;
+        serialNumbers.ForEach(serialNumber => liveData.Remove(serialNumber));
+
+        // Devices are polled from the last added to the first, so AXD0100 is the newest entry.
+        Assert.Equal(10, statuses.Count);
+        Assert.All(statuses, status => Assert.Contains("Error, could not get the latest data", status));
+        Assert.Contains("AXD0100", statuses[0]);
     }
 
     [Fact]
