@@ -50,9 +50,10 @@ namespace Breathe.Infrastructure.Services
             _logger = logger;
 
             // Any IDevice published on the hub renames every file with that device's serial
-            // number. The async lambda becomes an async void handler, so publishing does not wait
-            // for the rename, and the publisher never sees its exceptions.
-            _messageHub.Subscribe<IDevice>(async o => await UpdateFilesDeviceNameAsync(o));
+            // number. The task is not awaited, so publishing does not wait for the rename.
+            // UpdateFilesDeviceNameAsync logs its own failure, and an exception left in an async
+            // void handler would end the process.
+            _messageHub.Subscribe<IDevice>(o => _ = UpdateFilesDeviceNameAsync(o));
         }
 
         /// <inheritdoc />

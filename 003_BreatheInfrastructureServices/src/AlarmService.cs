@@ -46,8 +46,9 @@ namespace Breathe.Infrastructure.Services
       _messageHub = messageHub;
 
       // Every IDevice published on the hub rewrites the Name on all stored alarms for that
-      // device's serial number.
-      _messageHub.Subscribe<IDevice>(async(o) => await UpdateAlarmsDeviceNameAsync(o));
+      // device's serial number. The task is not awaited: UpdateAlarmsDeviceNameAsync logs its own
+      // failure, and an exception left in an async void handler would end the process.
+      _messageHub.Subscribe<IDevice>(o => _ = UpdateAlarmsDeviceNameAsync(o));
     }
 
     public async Task<long> CountAllAsync()
@@ -343,8 +344,7 @@ namespace Breathe.Infrastructure.Services
                 await SaveAsync(newAlarm);
                 existingAlarms.Add(newAlarm);
                 historicalAlarms.Add(newAlarm);
-                // The device shows red while any new alarm is raised. A later sensor that clears
-                // can set it back to green, even while other alarms are still open.
+                // The device shows red while any of its alarms is open.
                 device.Color = "red";
 
                 if (device.SendEmailAlerts)
@@ -364,7 +364,6 @@ namespace Breathe.Infrastructure.Services
                 if (alarm.Sensor == checkAlarm.Key && alarm.SerNo == device.SerNo)
                 {
                   alarm.EndTime = DateTime.SpecifyKind(DateTime.UtcNow, DateTimeKind.Utc);
-                  device.Color = "green";
                   await UpdateAsync(alarm);
                   alarmToRemove = (Alarm)alarm;
                   break;
@@ -374,6 +373,8 @@ namespace Breathe.Infrastructure.Services
               if (alarmToRemove is not null)
               {
                 existingAlarms.Remove(alarmToRemove);
+                // The device turns green only when none of its alarms is still open.
+                device.Color = existingAlarms.Any(a => a.SerNo == device.SerNo) ? "red" : "green";
               }
             }
           }

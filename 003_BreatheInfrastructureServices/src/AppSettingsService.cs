@@ -49,10 +49,12 @@ namespace Breathe.Infrastructure.Services
       {
         if (appSettings is not null)
         {
-          // EncryptSettings changes the object passed in, so after Save the caller's
-          // ConnectionString holds the encrypted text. Passing anything other than an AppSettings
+          // EncryptSettings changes the object passed in, so the caller's plain ConnectionString
+          // is put back once the file is written. Passing anything other than an AppSettings
           // throws InvalidCastException.
+          var connectionString = appSettings.ConnectionString;
           File.WriteAllText(MultiPlatform.SettingsPath, JsonSerializer.Serialize((AppSettings)EncryptSettings(appSettings)));
+          appSettings.ConnectionString = connectionString;
           return true;
         }
         else

@@ -21,10 +21,11 @@ public class ReadingHistoryService : IReadingHistoryService
         _logger = logger;
 
         // Each IDevice published on the hub rewrites the stored name on that device's history, so
-        // renames carry over to past rows.
-        _messageHub.Subscribe(async (IDevice o) =>
+        // renames carry over to past rows. The task is not awaited: UpdateDeviceNameAsync logs its
+        // own failure, and an exception left in an async void handler would end the process.
+        _messageHub.Subscribe((IDevice o) =>
         {
-            await UpdateDeviceNameAsync(o);
+            _ = UpdateDeviceNameAsync(o);
         });
     }
 

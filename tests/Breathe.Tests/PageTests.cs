@@ -6,10 +6,15 @@ using Breathe.Core.Enums;
 using Breathe.Core.Models;
 using Breathe.Core.Repositories;
 using Breathe.Core.Services;
+using Breathe.Infrastructure.Repositories;
+using Breathe.Infrastructure.Services;
 using Bunit;
+using Easy.MessageHub;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 
@@ -174,7 +179,7 @@ public class PageTests(DatabaseFixture fixture)
         var page = context.Render<Settings>();
         var connectionString = DatabaseFixture.ConnectionString + "/?connectTimeoutMS=5000";
 
-        page.WaitForElement("#emailAddress");
+        page.WaitForAssertion(() => Assert.StartsWith(DatabaseFixture.ConnectionString, page.Find("#ConnectionString").GetAttribute("value")));
         page.Find("#appSettingsPill select").Change("60");
         page.Find("#ConnectionString").Change(connectionString);
         page.Find("a:contains('Save Settings')").Click();
@@ -183,6 +188,12 @@ public class PageTests(DatabaseFixture fixture)
             var saved = fixture.Get<IAppSettingsService>().Get();
             Assert.Equal((60, connectionString), (saved.LoggingInterval, saved.ConnectionString));
         });
+        var settingsService = fixture.Get<IAppSettingsService>();
+        var settings = settingsService.Get();
+        settingsService.Save(settings);
+        settings.LoggingInterval = 30;
+        settingsService.Save(settings);
+        Assert.Equal((30, connectionString), (settingsService.Get().LoggingInterval, settingsService.Get().ConnectionString));
 
         page.Find("a:contains('Delete Database')").Click();
         modals.WaitForElement("button:contains('Yes')").Click();
@@ -199,6 +210,36 @@ public class PageTests(DatabaseFixture fixture)
         context.Render<Alarms>();
 
         Assert.EndsWith("/settings", navigation.Uri);
+    }
+
+    [Fact]
+    public async Task RenamesThatCantReachTheDatabase_AreLoggedAndNotThrownIntoTheHubsCaller()
+    {
+        var hub = new MessageHub();
+        var repository = new MongoDbRepository(new UnreachableDatabaseSettings(), NullLogger<MongoDbRepository>.Instance);
+        _ = new AlarmService(repository, null!, NullLogger<AlarmService>.Instance, hub);
+        _ = new AirxFileService(repository, hub, NullLogger<AirxFileService>.Instance);
+        _ = new ReadingHistoryService(repository, hub, NullLogger<ReadingHistoryService>.Instance);
+        // An exception left in an async void handler is posted to the caller's context; here this
+        // one records it, where the program's thread pool would end the process.
+        var context = new RecordingContext();
+        SynchronizationContext.SetSynchronizationContext(context);
+        hub.Publish<Core.Interfaces.IDevice>(new Device("AX1234"));
+        SynchronizationContext.SetSynchronizationContext(null);
+
+        await Task.Delay(2000);
+        Assert.Empty(context.Exceptions);
+    }
+
+    private sealed class RecordingContext : SynchronizationContext
+    {
+        public ConcurrentQueue<Exception> Exceptions { get; } = new();
+
+        public override void Post(SendOrPostCallback callback, object? state) => ThreadPool.QueueUserWorkItem(_ =>
+        {
+            try { callback(state); }
+            catch (Exception ex) { Exceptions.Enqueue(ex); }
+        });
     }
 
     private sealed class UnreachableDatabaseSettings : IAppSettingsService
