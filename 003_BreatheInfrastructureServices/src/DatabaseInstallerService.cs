@@ -23,13 +23,16 @@ public class DatabaseInstallerService(IMessageHub messageHub, ILogger<DatabaseIn
     {
         try
         {
-            Command xcodeSelect = Cli.Wrap("xcode-select").WithArguments(["--install"]);
+            // The tool exits non-zero when the command-line tools are already installed, so its exit
+            // code does not stop the install.
+            Command xcodeSelect = Cli.Wrap("xcode-select").WithArguments(["--install"])
+                .WithValidation(CommandResultValidation.None);
             await ExecuteCommandAsync(xcodeSelect);
 
             Command brew =
                 Cli.Wrap("/bin/bash")
                     .WithArguments(["-c",
-                        "\"$(curl -fsSL https://raw.githubusercontent.com/Homebrew/install/HEAD/install.sh)\""]);
+                        "/bin/bash -c \"$(curl -fsSL https://raw.githubusercontent.com/Homebrew/install/HEAD/install.sh)\""]);
             await ExecuteCommandAsync(brew);
 
             Command brewTap = Cli.Wrap("brew").WithArguments(["tap", "mongodb/brew"]);
@@ -72,7 +75,7 @@ public class DatabaseInstallerService(IMessageHub messageHub, ILogger<DatabaseIn
             _messageHub.Publish("Attempting database download, please wait...");
 
             var cmd = Cli.Wrap("curl").WithArguments([
-                "-o", DownloadedDatabaseFile,
+                "-fL", "-o", DownloadedDatabaseFile,
                 "https://fastdl.mongodb.org/windows/mongodb-windows-x86_64-8.2.5-signed.msi"
             ]);
 
@@ -240,8 +243,10 @@ public class DatabaseInstallerService(IMessageHub messageHub, ILogger<DatabaseIn
             {
                 if (p != null)
                 {
+                    // The output is read before waiting, so a full pipe can't block the child.
+                    var output = p.StandardOutput.ReadToEnd();
                     p.WaitForExit();
-                    return p.StandardOutput.ReadToEnd();
+                    return output;
                 }
 
                 return "Error running the process " + fileName;
