@@ -240,7 +240,8 @@ public class CsvService(AirxFile airXFile, Device device, IAlarmService alarmSer
                 foreach (var item in sensors)
                 {
                     csvText.Append(';');
-                    csvText.Append(reading.Rdgs[item]);
+                    // A sensor the reading lacks leaves its cell empty.
+                    if (reading.Rdgs.TryGetValue(item, out var value)) csvText.Append(value);
                 }
 
                 csvText.Append(Environment.NewLine);
@@ -264,6 +265,7 @@ public class CsvService(AirxFile airXFile, Device device, IAlarmService alarmSer
         catch (Exception ex)
         {
             _logger.LogError(ex, nameof(WriteCSVData));
+            throw;
         }
     }
 
@@ -276,6 +278,7 @@ public class CsvService(AirxFile airXFile, Device device, IAlarmService alarmSer
         catch (Exception ex)
         {
             _logger.LogError(ex, nameof(WriteCSVHeader));
+            throw;
         }
     }
 
@@ -283,7 +286,7 @@ public class CsvService(AirxFile airXFile, Device device, IAlarmService alarmSer
     {
         try
         {
-            var process = new Process
+            using var process = new Process
             {
                 StartInfo = new ProcessStartInfo(filename)
                 {
