@@ -23,8 +23,8 @@ public static class Utilities
         // A non-numeric input throws a FormatException. 90 gives "1 hr 30 mins".
         var timeSpan = new TimeSpan(0, Convert.ToInt32(mins), 0);
         string toReturn;
-        // Days are dropped, so 1500 minutes (25 h) shows as "1 hr 0 mins".
-        if (timeSpan.Hours > 0) toReturn = $"{timeSpan.Hours} hr {timeSpan.Minutes} mins";
+        // Whole days count as hours, so 1500 minutes shows as "25 hr 0 mins".
+        if (timeSpan.TotalHours >= 1) toReturn = $"{(int)timeSpan.TotalHours} hr {timeSpan.Minutes} mins";
         else toReturn = $"{timeSpan.Minutes} mins";
         return toReturn;
     }

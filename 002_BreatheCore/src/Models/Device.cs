@@ -88,8 +88,7 @@ public class Device : IDevice
         Id = new ObjectId();
         Settings = new DeviceSettings(firmwareVersion, lastService, nextService, sensorNames);
         SerNo = serialNumber;
-        // The name always uses AirXD, even when the model given is another one.
-        Name = $"{Enums.Models.AirXD} {serialNumber}";
+        Name = $"{model} {serialNumber}";
         Model = model;
         Location = "N/A";
         Protocol = CommsProtocol.Offline;
