@@ -60,7 +60,7 @@ public class PageTests(DatabaseFixture fixture)
         var page = context.Render<Devices>();
 
         page.WaitForElement("a.dropdown-item:contains('Add New Device')").Click();
-        modals.Find("button:contains('Add')").Click();
+        modals.WaitForElement("button:contains('Add')").Click();
         Assert.Contains("Please enter a valid serial number.", toasts.Markup);
         modals.Find("input").Change("AX12");
         modals.Find("button:contains('Add')").Click();
@@ -81,7 +81,7 @@ public class PageTests(DatabaseFixture fixture)
             (await repository.GetAllAsync<ReadingHistory>()).All(h => h.Name == "Quarry North"));
 
         page.Find("a.dropdown-item:contains('Delete Device')").Click();
-        modals.Find("button:contains('Yes')").Click();
+        modals.WaitForElement("button:contains('Yes')").Click();
         await WaitForAsync(async () => await fixture.Get<IDeviceService>().GetBySerialNumberAsync("AX1234") is null);
         page.WaitForAssertion(() => Assert.DoesNotContain("AX1234", page.Find(".col-xl-3").TextContent));
     }
