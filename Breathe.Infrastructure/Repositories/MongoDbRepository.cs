@@ -214,8 +214,8 @@ public class MongoDbRepository : IGenericRepository, IReadingRepository
                 {
                     if (prop.Name == "Id")
                     {
-                        var fe= filter.Eq(prop.Name, prop.GetValue(item));
-                        bulkOps.Add(new ReplaceOneModel<T>(fe, item));
+                        var idFilter = filter.Eq(prop.Name, prop.GetValue(item));
+                        bulkOps.Add(new ReplaceOneModel<T>(idFilter, item));
                         break;
                     }
                 }

@@ -30,9 +30,9 @@ namespace Breathe.Infrastructure.Services
         /// These are zero-based indexes into the CSV header lines, not column numbers. Each line is
         /// read as "label,value", and the value at index 1 is used.
         /// </summary>
-        private const int FileCreationColumn = 5;
-        private const int LatitudeRow = 7;
-        private const int LongitudeRow = 6;
+        private const int FileCreationRow = 5;
+        private const int LatitudeRow = 6;
+        private const int LongitudeRow = 7;
         private const int SerialNumberRow = 2;
         /// <summary>
         /// Eight lines are required so that the highest index read, 7, is in range.
@@ -107,9 +107,9 @@ namespace Breathe.Infrastructure.Services
                 var serialNumberRow = csvData[SerialNumberRow].Split(',');
                 // A header line without a comma has no field 1, so indexing it throws. That
                 // exception is logged and rethrown like the others.
-                var fileCreationRow = csvData[FileCreationColumn].Split(',');
-                var latitudeRow = csvData[LongitudeRow].Split(',');
-                var longitudeRow = csvData[LatitudeRow].Split(',');
+                var fileCreationRow = csvData[FileCreationRow].Split(',');
+                var latitudeRow = csvData[LatitudeRow].Split(',');
+                var longitudeRow = csvData[LongitudeRow].Split(',');
 
                 // Return new AirXFile
                 return new AirxFile(serialNumberRow[1],

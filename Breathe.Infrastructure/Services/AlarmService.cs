@@ -262,7 +262,7 @@ namespace Breathe.Infrastructure.Services
         bool isActive = false;
         // Holds the timestamp of the last reading, whether or not it had this sensor. An alarm
         // still open at the end of the file is closed with it.
-        DateTime now = new();
+        DateTime lastReadingTime = new();
 
         foreach (var ckReading in readings)
         {
@@ -281,12 +281,12 @@ namespace Breathe.Infrastructure.Services
               isActive = false;
             }
           }
-          now = DateTime.SpecifyKind(ckReading.Ts, DateTimeKind.Utc);
+          lastReadingTime = DateTime.SpecifyKind(ckReading.Ts, DateTimeKind.Utc);
         }
 
         if (isActive == true)
         {
-          alarm.EndTime = DateTime.SpecifyKind(now, DateTimeKind.Utc);
+          alarm.EndTime = DateTime.SpecifyKind(lastReadingTime, DateTimeKind.Utc);
           alarmsToSave.Add(alarm);
         }
       }
@@ -433,17 +433,17 @@ namespace Breathe.Infrastructure.Services
     {
       try
       {
-        var alarems = await _genericRepository.GetMultipleItemsAsync<Alarm>(x => x.SerNo == device.SerNo);
+        var alarms = await _genericRepository.GetMultipleItemsAsync<Alarm>(x => x.SerNo == device.SerNo);
 
         // A null or empty result returns 0 and skips the update call.
-        if(alarems?.Count > 0)
+        if(alarms?.Count > 0)
         {
-          foreach(Alarm alarm in alarems)
+          foreach(Alarm alarm in alarms)
           {
             alarm.Name = device.Name;
           }
 
-          return await _genericRepository.UpdateMultipleAsync<Alarm>(alarems);
+          return await _genericRepository.UpdateMultipleAsync<Alarm>(alarms);
         }
 
         return 0;  

@@ -168,7 +168,7 @@ public class CsvService(AirxFile airXFile, Device device, IAlarmService alarmSer
         {
             while (sr.EndOfStream == false)
             {
-                rows = sr.ReadToEnd().ToString().Split('\r');
+                rows = sr.ReadToEnd().Split('\r');
             }
         }
 
@@ -177,9 +177,7 @@ public class CsvService(AirxFile airXFile, Device device, IAlarmService alarmSer
 
     private static string[] ReadStringIntoArray(string file)
     {
-        var rows = file.Split('\r');
-
-        return rows;
+        return file.Split('\r');
     }
 
     private bool DeleteFile(string file)

@@ -175,7 +175,7 @@ public class DatabaseInstallerService(IMessageHub messageHub, ILogger<DatabaseIn
         try
         {
             var output = RunProcess("msiexec.exe",
-                $"/i C:\\ProgramData\\BreatheXS\\mongodb.msi ADDLOCAL=\"ServerService,Router\" SHOULD_INSTALL_COMPASS=\"0\" /qb");
+                $"/i {DownloadedDatabaseFile} ADDLOCAL=\"ServerService,Router\" SHOULD_INSTALL_COMPASS=\"0\" /qb");
 
             _messageHub.Publish(output);
             

@@ -253,7 +253,7 @@ public class DeviceService : IDeviceService
                 throw new Exception("Not enough data to generate the serial number.");
             }
 
-            var modelBuilder = new StringBuilder();
+            var serialNumberBuilder = new StringBuilder();
 
             for (var i = 4; i < 9; i++)
             {
@@ -264,14 +264,14 @@ public class DeviceService : IDeviceService
                 {
                     if (nextDataBytes[x] != 0)
                     {
-                        modelBuilder.Append(Encoding.ASCII.GetString(nextDataBytes, x, 1));
+                        serialNumberBuilder.Append(Encoding.ASCII.GetString(nextDataBytes, x, 1));
                     }
                 }
             }
 
-            Console.WriteLine(modelBuilder);
+            Console.WriteLine(serialNumberBuilder);
 
-            returnValue = modelBuilder.ToString();
+            returnValue = serialNumberBuilder.ToString();
 
             
         }
@@ -538,10 +538,10 @@ public class DeviceService : IDeviceService
                 // The serial read over the bus must equal the stored SerNo before anything from
                 // the device is applied. A mismatch returns false and leaves the stored device
                 // untouched.
-                var saveSettingsIntoDevice = CreateSerialNumberFromModbusData(liveReading);
+                var serialNumber = CreateSerialNumberFromModbusData(liveReading);
                 
                 Console.WriteLine(device.SerNo);
-                if (saveSettingsIntoDevice != device.SerNo)
+                if (serialNumber != device.SerNo)
                 {
                     return new Tuple<bool, string>(false, $"The serial number on the device does not match with this device.");
                 }
@@ -773,11 +773,11 @@ public class DeviceService : IDeviceService
             deviceSettings.FourToTwentyB = ConvertModbusToSensor(modbusData[17]);
             deviceSettings.FourToTwentyAScaling = modbusData[18];
             deviceSettings.FourToTwentyBScaling = modbusData[19];
-            deviceSettings.AverageATimespan = modbusData[20];
-            deviceSettings.AverageBTimespan = modbusData[21];
+            deviceSettings.AverageATimespan = modbusData[AvgATimespan];
+            deviceSettings.AverageBTimespan = modbusData[AvgBTimespan];
             // The register holds an index into GetModbusBaudRates, not the rate itself. An index
             // of 7 or more throws.
-            deviceSettings.BaudRate = Convert.ToInt32(GetModbusBaudRates().ElementAt(modbusData[22]));
+            deviceSettings.BaudRate = GetModbusBaudRates().ElementAt(modbusData[22]);
             deviceSettings.SlaveId = modbusData[23];
             deviceSettings.ParticleDensity = Convert.ToDouble(Convert.ToDecimal(modbusData[24]) / 1000);
             

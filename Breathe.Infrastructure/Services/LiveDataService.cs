@@ -191,10 +191,10 @@ public class LiveDataService : ILiveDataService
             // failure is recorded and the loop moves on to the next.
             for (var i = devices.Count - 1; i >= 0; i--)
             {
-                var (IsSuccess, ErrorDetails) = await _deviceService.GetDeviceSettingsAndReadingAsync(devices[i]);
+                var (isSuccess, errorDetails) = await _deviceService.GetDeviceSettingsAndReadingAsync(devices[i]);
 
                 //Get the latest data
-                if (IsSuccess)
+                if (isSuccess)
                 {
                     //Save the reading to the database
                     await _readingService.SaveAsync(devices[i].SerNo, devices[i].LatestReading!);
@@ -203,7 +203,7 @@ public class LiveDataService : ILiveDataService
                     await _alarmService.ProcessLiveDataAsync(devices[i], _triggeredAlarms!, _historicalAlarms!);
 
                     //Check the max reading
-                    GetMaxReading(devices[i]);
+                    UpdateMaxReading(devices[i]);
 
                     //Raise the status change event
                     AddLoggingStatus($"Successfully downloaded data from " + devices[i].Name);
@@ -211,7 +211,7 @@ public class LiveDataService : ILiveDataService
                 else
                 {
                     //Raise the status change event indicating that there was error downloading the data
-                    AddLoggingStatus($"Error, could not get the latest data for {devices[i].Name} - {ErrorDetails}");
+                    AddLoggingStatus($"Error, could not get the latest data for {devices[i].Name} - {errorDetails}");
                 }
             }
 
@@ -320,7 +320,7 @@ public class LiveDataService : ILiveDataService
     /// The stored peak only ever rises. For example, PM values 12.5 and 40.1 with a peak of 30 set
     /// the peak to 40.1. Only keys containing "PM" and not "alarm" count.
     /// </summary>
-    private void GetMaxReading(IDevice device)
+    private void UpdateMaxReading(IDevice device)
     {
         try
         {
@@ -343,7 +343,7 @@ public class LiveDataService : ILiveDataService
         }
         catch (Exception ex)
         {
-            _logger.LogError(ex, nameof(GetMaxReading));
+            _logger.LogError(ex, nameof(UpdateMaxReading));
             throw;
         }
     }

@@ -1,4 +1,5 @@
 using Breathe.Core.Enums;
+using Breathe.Core.Helpers;
 using Breathe.Core.Interfaces;
 using Breathe.Core.Models;
 using Breathe.Core.Repositories;
@@ -76,7 +77,7 @@ public class ReadingService : IReadingService
             var rdgs = new List<Reading>();
 
             // The rows before the data start are headers and the last line is always blank
-            for (int i = 24; i < data.Length - 1; i++)
+            for (int i = DataRowStart; i < data.Length - 1; i++)
                 rdgs.Add((Reading)CreateCsvReading(data[i].Split(','), serialNumber, DateTime.SpecifyKind(fileDate, DateTimeKind.Utc), sensorNames, alarms));
 
             return rdgs;
@@ -141,8 +142,8 @@ public class ReadingService : IReadingService
                 three = !device.Settings.ByteSwap ? [one[1], one[0], two[1], two[0]] : [one[0], one[1], two[0], two[1]];
             }
 
-            // The float is rounded to one decimal before widening, so 12.345f becomes 12.3.
-            return Convert.ToDouble(Math.Round(BitConverter.ToSingle(three), 1));
+            // The float is widened and rounded to one decimal, so 12.345f becomes 12.3.
+            return Math.Round(BitConverter.ToSingle(three), 1);
         }
         catch (Exception err)
         {
@@ -267,7 +268,7 @@ public class ReadingService : IReadingService
                     {
                         // Any unit other than ug gets the value divided by 1000, so 2500 becomes
                         // 2.5.
-                        sb.Append($"<br>{item.Key} - {item.Value/1000}{units}/m3");
+                        sb.Append($"<br>{item.Key} - {item.Value/Utilities.MgConversion}{units}/m3");
                     }
                 }
             }
