@@ -19,6 +19,7 @@ using Plotly.Blazor.ConfigLib;
 using Plotly.Blazor.LayoutLib;
 using Plotly.Blazor.LayoutLib.YAxisLib;
 using Breathe.Core.Enums;
+using Breathe.Core.Helpers;
 
 namespace Breathe.Blazor.Pages
 {
@@ -117,7 +118,7 @@ namespace Breathe.Blazor.Pages
         private PlotlyChart liveChart;
 
         /// <summary>
-        /// ITrace trace tet of live data.
+        /// ITrace trace set of live data.
         /// </summary>
         private IList<ITrace> liveChartData;
 
@@ -137,7 +138,7 @@ namespace Breathe.Blazor.Pages
         private PlotlyChart binsChart;
 
         /// <summary>
-        /// ITrace trace tet of bins chart data.
+        /// ITrace trace set of bins chart data.
         /// </summary>
         private IList<ITrace> binsChartData;
 
@@ -450,7 +451,7 @@ namespace Breathe.Blazor.Pages
                         // which were already added to the alarms list above. That list feeds both
                         // the annotations and the alarm table. For example, a reading of 25000
                         // becomes 25.
-                        alarm.Rdg /= 1000;
+                        alarm.Rdg /= Utilities.MgConversion;
                         alarm.Units = PmUnits.mg;
                     }
                 }

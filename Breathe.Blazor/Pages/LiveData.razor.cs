@@ -1,6 +1,7 @@
 using Blazored.Toast.Services;
 using Breathe.Blazor.Interfaces;
 using Breathe.Core.Enums;
+using Breathe.Core.Helpers;
 using Breathe.Core.Interfaces;
 using Breathe.Core.Repositories;
 using Breathe.Core.Services;
@@ -93,8 +94,7 @@ namespace Breathe.Blazor.Pages
                 liveChart = new PlotlyChart();
 
                 // Selection List
-                var devicesTemp = await deviceService.GetAllAsync();
-                devices = [.. devicesTemp];
+                devices = [.. await deviceService.GetAllAsync()];
                 // A placeholder with serial number "0" goes at index 0. AddDevice treats that
                 // value as "no device chosen".
                 devices.Insert(0, new Breathe.Core.Models.Device { SerNo = "0", Name = "Select Device..." });
@@ -587,7 +587,7 @@ namespace Breathe.Blazor.Pages
                             {
                                 // For any unit other than ug, the stored value is divided by 1000
                                 // before display. For example, a stored 2500 is shown as 2.5.
-                                text = $"{reading.Key} {reading.Value / 1000d}{device.Settings.Units}/m3";
+                                text = $"{reading.Key} {reading.Value / Utilities.MgConversion}{device.Settings.Units}/m3";
                             }
                             builder.OpenElement(154, "td");
                             builder.AddContent(155, text);

@@ -239,7 +239,7 @@ namespace Breathe.Blazor.Pages
                 var modal = Modal.Show<InstallDatabaseModal>("BreatheXS Database", parameters, modalOptions);
                 // The result is not used. The await only keeps the caller paused until the modal
                 // closes.
-                var result = await modal.Result;
+                await modal.Result;
             }
             catch (System.Exception ex)
             {

@@ -153,8 +153,7 @@ namespace Breathe.Blazor.Shared
             // The whole stream is read into memory as text. The size check above bounds it to
             // about 5 MB.
             using var reader = new StreamReader(data);
-            var content = await reader.ReadToEndAsync();
-            return content;
+            return await reader.ReadToEndAsync();
         }
     }
 }
